@@ -159,58 +159,58 @@ public sealed partial class ReportImportService : IReportImportService
         // check.
         if (!slice.Trim().StartsWith('<'))
             return new XmlScanResult(
-                IsValid: false,
-                Error: "File does not appear to contain XML data.",
+                IsValidXml: false,
+                ErrorMessage: "File does not appear to contain XML data.",
                 Diagnostic: BuildDiagnostic(slice),
                 RootTag: "",
                 Sections: [],
-                UnknownSections: [],
+                MissingSections: [],
                 TotalRecords: 0,
-                ContainsAttachments: false,
-                IsSample: true);
+                HasAttachments: false,
+                Partial: true);
 
         // Only the root element's tag matters for the preview summary.
         var rootTag = FindRootTag(slice);
 
         return new XmlScanResult(
-            IsValid: true,
-            Error: null,
+            IsValidXml: true,
+            ErrorMessage: null,
             Diagnostic: null,
             RootTag: rootTag,
             Sections: [],
-            UnknownSections: [],
+            MissingSections: [],
             TotalRecords: 0,
-            ContainsAttachments: false,
-            IsSample: true);
+            HasAttachments: false,
+            Partial: true);
     }
 
     public XmlScanResult ScanXml(string xmlContent)
     {
         if (!xmlContent.Trim().StartsWith('<'))
             return new XmlScanResult(
-                IsValid: false,
-                Error: "File does not appear to contain XML data.",
+                IsValidXml: false,
+                ErrorMessage: "File does not appear to contain XML data.",
                 Diagnostic: BuildDiagnostic(xmlContent),
                 RootTag: "",
                 Sections: [],
-                UnknownSections: [],
+                MissingSections: [],
                 TotalRecords: 0,
-                ContainsAttachments: false,
-                IsSample: false);
+                HasAttachments: false,
+                Partial: false);
 
         var rootChildren = FindRootChildren(xmlContent).ToList();
 
         if (rootChildren.Count == 0)
             return new XmlScanResult(
-                IsValid: false,
-                Error: "No valid XML structure found. The file may be empty or malformed.",
+                IsValidXml: false,
+                ErrorMessage: "No valid XML structure found. The file may be empty or malformed.",
                 Diagnostic: BuildDiagnostic(xmlContent),
                 RootTag: "",
                 Sections: [],
-                UnknownSections: [],
+                MissingSections: [],
                 TotalRecords: 0,
-                ContainsAttachments: false,
-                IsSample: false);
+                HasAttachments: false,
+                Partial: false);
 
         var rootTag = FindRootTag(xmlContent);
 
@@ -283,7 +283,7 @@ public sealed partial class ReportImportService : IReportImportService
                 sections.Add(new XmlScanSection(
                     Name: root,
                     RecordTag: repeatedRecord,
-                    Records: recordCount,
+                    Count: recordCount,
                     IsKnown: false));
 
                 totalRecords += recordCount;
@@ -321,26 +321,26 @@ public sealed partial class ReportImportService : IReportImportService
 
         if (sections.Count == 0)
             return new XmlScanResult(
-                IsValid: false,
-                Error: "The XML file does not contain any recognisable data sections.",
+                IsValidXml: false,
+                ErrorMessage: "The XML file does not contain any recognisable data sections.",
                 Diagnostic: null,
                 RootTag: rootTag,
                 Sections: [],
-                UnknownSections: missingSections,
+                MissingSections: missingSections,
                 TotalRecords: 0,
-                ContainsAttachments: false,
-                IsSample: false);
+                HasAttachments: false,
+                Partial: false);
 
         return new XmlScanResult(
-            IsValid: true,
-            Error: null,
+            IsValidXml: true,
+            ErrorMessage: null,
             Diagnostic: null,
             RootTag: rootTag,
             Sections: sections,
-            UnknownSections: missingSections,
+            MissingSections: missingSections,
             TotalRecords: totalRecords,
-            ContainsAttachments: containsAttachments,
-            IsSample: false);
+            HasAttachments: containsAttachments,
+            Partial: false);
     }
 
     private bool ShouldUseStreaming(Stream xmlStream)
@@ -1449,6 +1449,26 @@ public sealed partial class ReportImportService : IReportImportService
                 ? xmlContent.IndexOf('>', tagStart) + 1
                 : childEnd + closeTag.Length;
         }
+    }
+
+    /// <summary>
+    /// Columns are ordered as in BuildPriorityTableData, with the given headers as the priority
+    /// fields. With allowAbsentFieldsToBeNull, the padding is done on copies, so each row keeps
+    /// only the fields its record had.
+    /// </summary>
+    private static TableData BuildTableData(
+        List<Dictionary<string, string>> rows,
+        IReadOnlyList<string> headers,
+        bool allowAbsentFieldsToBeNull)
+    {
+        if (!allowAbsentFieldsToBeNull)
+            return BuildPriorityTableData(rows, headers, []);
+
+        var table = BuildPriorityTableData(
+            rows.Select(row => new Dictionary<string, string>(row, StringComparer.Ordinal)).ToList(),
+            headers,
+            []);
+        return table with { Rows = rows.Cast<IReadOnlyDictionary<string, string>>().ToList() };
     }
 
     private static TableData BuildPriorityTableData(
