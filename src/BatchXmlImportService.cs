@@ -139,7 +139,9 @@ public sealed partial class BatchXmlImportService
                     }
 
                     // Compares against section.Headers, which already holds this table's headers.
-                    // Meta columns are ignored and a missing value counts as "".
+                    // Meta columns and columns absent from this row are ignored, since an absent
+                    // column keeps its stored value. A value missing from the stored record counts
+                    // as "".
                     var changedFields = FindChangedFields(stored, row, section.Headers);
                     if (changedFields.Count > 0)
                     {
@@ -288,7 +290,11 @@ public sealed partial class BatchXmlImportService
             }
 
             oldRow.TryGetValue(header, out var oldValue);
-            newRow.TryGetValue(header, out var newValue);
+            if (!newRow.TryGetValue(header, out var newValue))
+            {
+                continue;
+            }
+
             if (!string.Equals(oldValue ?? "", newValue ?? "", StringComparison.Ordinal))
             {
                 changed.Add(header);

@@ -95,7 +95,7 @@ public sealed partial class CsvSectionImportService
                 // earlier file gets no result entry.
                 parsedSections[section] = parsed;
             }
-            catch
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 results.Add(new SectionImportFileResult
                 {

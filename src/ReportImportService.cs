@@ -267,7 +267,7 @@ public sealed partial class ReportImportService : IReportImportService
 
             if (foundSections.Contains(root))
                 continue;
-            var content = ExtractSingleContent(xmlContent, root)?.Trim();
+            var content = FindSectionContent(xmlContent, root, root)?.Trim();
             if (string.IsNullOrEmpty(content) || !content.Contains('<', StringComparison.Ordinal))
                 continue;
 
@@ -818,7 +818,12 @@ public sealed partial class ReportImportService : IReportImportService
       var openTag = "<" + sectionName + ">";
       var closeTag = "</" + sectionName + ">";
 
+      // A direct child of the root wins over a block of the same name nested in an earlier
+      // record. With no such child, the first block anywhere is taken.
       var sectionStart = xmlContent.IndexOf(openTag, StringComparison.Ordinal);
+      var rootChildStart = sectionStart == -1 ? -1 : IndexOfRootChild(xmlContent, openTag);
+      if (rootChildStart != -1)
+          sectionStart = rootChildStart;
       if (sectionStart != -1)
       {
           var sectionEnd = xmlContent.IndexOf(closeTag, sectionStart, StringComparison.Ordinal);
@@ -850,6 +855,37 @@ public sealed partial class ReportImportService : IReportImportService
           return null;
 
       return xmlContent.Substring(innerStart, lastRecordClose - innerStart);
+    }
+
+    /// <summary>
+    /// Returns where openTag opens a direct child of the root element, or -1. As in
+    /// FindRootChildren, every other child is skipped to the first closing tag of its name.
+    /// </summary>
+    private static int IndexOfRootChild(string xmlContent, string openTag)
+    {
+        var rootOpen = Regex.Match(
+            xmlContent,
+            "<" + Regex.Escape(FindRootTag(xmlContent)) + "[\\s>]",
+            RegexOptions.CultureInvariant);
+        var index = rootOpen.Success ? xmlContent.IndexOf('>', rootOpen.Index) + 1 : 0;
+        while (index > 0)
+        {
+            var tagStart = xmlContent.IndexOf('<', index);
+            if (tagStart == -1)
+                return -1;
+
+            if (string.CompareOrdinal(xmlContent, tagStart, openTag, 0, openTag.Length) == 0)
+                return tagStart;
+
+            var child = ChildTagRegex().Match(xmlContent, tagStart);
+            var closeTag = child.Success && child.Index == tagStart ? "</" + child.Groups[1].Value + ">" : null;
+            var childEnd = closeTag == null ? -1 : xmlContent.IndexOf(closeTag, tagStart, StringComparison.Ordinal);
+            index = childEnd == -1
+                ? xmlContent.IndexOf('>', tagStart) + 1
+                : childEnd + closeTag!.Length;
+        }
+
+        return -1;
     }
 
     /// <summary>
@@ -1252,12 +1288,13 @@ public sealed partial class ReportImportService : IReportImportService
                 historyRow["DateUTC"] = dateUtc;
             }
 
-            // DateTimeOffset.TryParse uses the current culture. LocalDateTime converts to the
-            // host's time zone, and "G" formats in the current culture, so this string depends on
-            // the machine running the import.
+            // DateTimeOffset.TryParse uses the current culture and reads a value with no offset
+            // as UTC. LocalDateTime converts to the host's time zone, and "G" formats in the
+            // current culture, so this string depends on the machine running the import.
             if (historyRow.TryGetValue("DateUTC", out var dateUtcString)
                 && !historyRow.ContainsKey("DateUTCString")
-                && DateTimeOffset.TryParse(dateUtcString, out var dateUtcParsed))
+                && DateTimeOffset.TryParse(dateUtcString, null,
+                    System.Globalization.DateTimeStyles.AssumeUniversal, out var dateUtcParsed))
             {
                 historyRow["DateUTCString"] =
                     dateUtcParsed.LocalDateTime.ToString("G");
@@ -1367,7 +1404,7 @@ public sealed partial class ReportImportService : IReportImportService
                 continue;
             }
 
-            var content = ExtractSingleContent(xmlContent, tag)?.Trim();
+            var content = FindSectionContent(xmlContent, tag, tag)?.Trim();
             if (!string.IsNullOrEmpty(content) &&
                 content.Contains('<', StringComparison.Ordinal))
             {
@@ -1649,7 +1686,7 @@ public sealed partial class ReportImportService : IReportImportService
             ".");
         // One code point per UTF-16 char of the first six.
         var codePoints = string.Join(" ", content[..Math.Min(content.Length, 6)]
-            .Select(character => $"U+{char.ConvertToUtf32(character.ToString(), 0):X4}"));
+            .Select(character => $"U+{(int)character:X4}"));
         var hint = "Unexpected leading content";
 
         if (content.StartsWith('\uFEFF'))

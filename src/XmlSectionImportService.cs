@@ -85,7 +85,7 @@ public sealed class XmlSectionImportService
                     });
                 }
             }
-            catch
+            catch (Exception exception) when (exception is not OperationCanceledException)
             {
                 results.Add(new SectionImportFileResult
                 {

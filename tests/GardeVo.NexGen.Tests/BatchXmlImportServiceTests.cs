@@ -20,13 +20,13 @@ public class BatchXmlImportServiceTests
                 "<Contact><Id>c1</Id><Name>Alice</Name></Contact>",
                 "<Contact><Id>c2</Id><Name>Robert</Name><EmailAddress>r@x.com</EmailAddress></Contact>"),
             Backup("acme_2024-01-15.xml",
-                "<Contact><Id>c1</Id><Name>Alice</Name></Contact>",
+                "<Contact><Id>c1</Id><Name>Alice</Name><Phone>555</Phone></Contact>",
                 "<Contact><Id>c2</Id><Name>Bob</Name></Contact>"),
         ]);
 
         Assert.Equal(["2024-01-15", "2024-02-15", "2024-03-01"], result.Snapshots);
         var contacts = result.Data.Tables["Contacts"];
-        Assert.Equal(["_snapshot", "_firstSeen", "_changeType", "_versions", "Id", "Name", "EmailAddress"], contacts.Headers);
+        Assert.Equal(["_snapshot", "_firstSeen", "_changeType", "_versions", "Id", "Name", "Phone", "EmailAddress"], contacts.Headers);
         Assert.Equal(
             [
                 ("c1", "Alice", "", "2024-01-15", "2024-01-15", "base", "1"),
@@ -35,6 +35,7 @@ public class BatchXmlImportServiceTests
             ],
             contacts.Rows.Select(row => (row["Id"], row["Name"], row["EmailAddress"],
                 row["_snapshot"], row["_firstSeen"], row["_changeType"], row["_versions"])));
+        Assert.Equal("555", contacts.Rows[0]["Phone"]);
 
         var timeline = result.Timeline["Contacts"];
         Assert.Equal(["base", "unchanged", "unchanged"], timeline["Id:c1"].Select(version => version.ChangeType));

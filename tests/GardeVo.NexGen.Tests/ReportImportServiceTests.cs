@@ -77,6 +77,24 @@ public class ReportImportServiceTests
     }
 
     [Fact]
+    public void ImportAndScan_TakeEachSectionFromTheRootNotFromARecordNestingItsName()
+    {
+        const string xml = "<Backup><Invoices><Invoice><Id>i1</Id>"
+            + "<Payments><Payment><PaymentID>n1</PaymentID></Payment></Payments>"
+            + "<Projects><Project><ProjectId>n2</ProjectId></Project></Projects></Invoice></Invoices>"
+            + "<Payments><Payment><PaymentID>p1</PaymentID></Payment><Payment><PaymentID>p2</PaymentID></Payment></Payments>"
+            + "<Projects><Project><ProjectId>r1</ProjectId></Project><Project><ProjectId>r2</ProjectId></Project></Projects></Backup>";
+        var service = new ReportImportService();
+        var tables = service.ParseXmlToReportData(xml).Tables;
+
+        Assert.Equal(["p1", "p2"], tables["Payments"].Rows.Select(row => row["PaymentID"]));
+        Assert.Equal(["r1", "r2"], tables["Projects"].Rows.Select(row => row["ProjectId"]));
+        Assert.Equal(
+            [("Invoices", 1), ("Payments", 2), ("Projects", 2)],
+            service.ScanXml(xml).Sections.Select(section => (section.Name, section.Count)));
+    }
+
+    [Fact]
     public async Task ImportXmlAsync_StreamsInputsAtTheThresholdIntoTheSameTables()
     {
         var buffered = new ReportImportService().ParseXmlToReportData(Backup).Tables;

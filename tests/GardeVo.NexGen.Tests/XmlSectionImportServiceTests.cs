@@ -31,4 +31,15 @@ public class XmlSectionImportServiceTests
             invoices.Rows.Select(row => (row["Id"], row["Total"], row["Reference"], row["ContactName"])));
         Assert.Equal(["Contacts", "Invoices", "JournalLines", "Journals"], result.Data.Tables.Keys.Order());
     }
+
+    [Fact]
+    public async Task ImportAsync_StopsWhenCancelled()
+    {
+        using var cancellation = new CancellationTokenSource();
+        cancellation.Cancel();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => new XmlSectionImportService().ImportAsync(
+            [SectionImportInput.FromText("Contacts.xml", "<Contacts><Contact><Id>c1</Id></Contact></Contacts>")],
+            cancellation.Token));
+    }
 }
