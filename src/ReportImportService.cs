@@ -878,11 +878,13 @@ public sealed partial class ReportImportService : IReportImportService
                 return tagStart;
 
             var child = ChildTagRegex().Match(xmlContent, tagStart);
-            var closeTag = child.Success && child.Index == tagStart ? "</" + child.Groups[1].Value + ">" : null;
-            var childEnd = closeTag == null ? -1 : xmlContent.IndexOf(closeTag, tagStart, StringComparison.Ordinal);
+            var closeTag = "</" + child.Groups[1].Value + ">";
+            var childEnd = child.Success && child.Index == tagStart
+                ? xmlContent.IndexOf(closeTag, tagStart, StringComparison.Ordinal)
+                : -1;
             index = childEnd == -1
                 ? xmlContent.IndexOf('>', tagStart) + 1
-                : childEnd + closeTag!.Length;
+                : childEnd + closeTag.Length;
         }
 
         return -1;
