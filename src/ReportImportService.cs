@@ -545,7 +545,7 @@ public sealed partial class ReportImportService : IReportImportService
         var historyRows = new List<Dictionary<string, string>>();
         var unknownSections = new Dictionary<string, string>(StringComparer.Ordinal);
 
-        Dictionary<string, string>? orgData = null;
+        Dictionary<string, string>? organisationDetails = null;
         Dictionary<string, string>? gardeVoMetadata = null;
 
         // ToDictionary throws on a duplicate key, so the record tags in SectionMap must stay
@@ -554,8 +554,7 @@ public sealed partial class ReportImportService : IReportImportService
             pair => pair.Value,
             pair => pair.Key,
             StringComparer.Ordinal);
-        var sectionToRecord = (IReadOnlyDictionary<string, string>)SectionMap;
-        var currentSection = (string?)null;
+        string? currentSection = null;
         var currentSectionDepth = -1;
 
         // The source file may come from a disposable upload stream. Parse
@@ -610,7 +609,7 @@ public sealed partial class ReportImportService : IReportImportService
                         .ReadOuterXmlAsync()
                         .ConfigureAwait(false);
                     readerAdvanced = !reader.EOF;
-                    orgData = ParseFlatSingleton(
+                    organisationDetails = ParseFlatSingleton(
                         outerXml,
                         "XeroOrganisation",
                         allowNested: true);
@@ -633,7 +632,7 @@ public sealed partial class ReportImportService : IReportImportService
                     continue;
                 }
 
-                if (sectionToRecord.ContainsKey(reader.Name))
+                if (SectionMap.ContainsKey(reader.Name))
                 {
                     currentSection = reader.Name;
                     currentSectionDepth = reader.Depth;
@@ -665,7 +664,7 @@ public sealed partial class ReportImportService : IReportImportService
                 reader.Depth != currentSectionDepth + 1 ||
                 !string.Equals(
                     reader.Name,
-                    sectionToRecord[currentSection],
+                    SectionMap[currentSection],
                     StringComparison.Ordinal))
             {
                 continue;
@@ -786,10 +785,10 @@ public sealed partial class ReportImportService : IReportImportService
                 []);
         }
 
-        if (orgData is not null)
+        if (organisationDetails is not null)
         {
             tables["OrganisationDetails"] = BuildPriorityTableData(
-                orgData,
+                organisationDetails,
                 [
                     "XeroOrganisationName", "LegalName", "ShortCode",
                     "TaxNumber", "BaseCurrency", "CountryCode",
