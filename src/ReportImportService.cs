@@ -290,14 +290,14 @@ public sealed partial class ReportImportService : IReportImportService
             }
         }
 
-        var historySectionDetected = CountOccurrences(xmlContent, "<HistoryAndNotes>");
-        if (historySectionDetected >= 2)
+        var historyOpenTagCount = CountOccurrences(xmlContent, "<HistoryAndNotes>");
+        if (historyOpenTagCount >= 2)
         {
           // Worked numbers: 4 opening tags gives halfRounded 2 and a count of 2; 3 gives ceil(1.5)
           // = 2 and a count of 1; 2 gives 1 and a count of 1. The zero guard below keeps the
           // reported count at least 1.
-          var halfRounded = (int)Math.Ceiling(historySectionDetected / (historySectionDetected > 1 ? 2.0 : 1.0));
-          var knownHistoryNotesCount = historySectionDetected - halfRounded;
+          var halfRounded = (int)Math.Ceiling(historyOpenTagCount / (historyOpenTagCount > 1 ? 2.0 : 1.0));
+          var knownHistoryNotesCount = historyOpenTagCount - halfRounded;
           var knownHistoryNotesAdjustedCount = knownHistoryNotesCount == 0 ? 1 : knownHistoryNotesCount;
 
           sections.Add(new XmlScanSection(
@@ -1133,12 +1133,12 @@ public sealed partial class ReportImportService : IReportImportService
         var taxInner = cleanXml.Substring(taxContentOpen + "<TaxComponents>".Length,
             taxContentClose - taxContentOpen - "<TaxComponents>".Length);
 
-        var compChildren = ExtractDirectChildren(taxInner, "TaxComponent");
-        if (compChildren.Count > 0)
+        var taxComponents = ExtractDirectChildren(taxInner, "TaxComponent");
+        if (taxComponents.Count > 0)
         {
             // Only the first TaxComponents block is read. Its items are stored as a JSON array.
-            List<Dictionary<string, string>> parsedCompChildList = [.. compChildren.Select(ParseFlatElement)];
-            fields["TaxComponents"] = JsonSerializer.Serialize(parsedCompChildList);
+            List<Dictionary<string, string>> parsedTaxComponents = [.. taxComponents.Select(ParseFlatElement)];
+            fields["TaxComponents"] = JsonSerializer.Serialize(parsedTaxComponents);
         }
 
         return cleanXml[..taxContentOpen]
@@ -1194,7 +1194,7 @@ public sealed partial class ReportImportService : IReportImportService
         var parentName = MatchFirst(recordXml, ["Name", "InvoiceNumber", "CreditNoteNumber", "ReceiptNumber"]);
         var parentDate = MatchFirst(recordXml, ["Date", "UpdatedDateUtc"]);
 
-        foreach (var attRaw in attachmentItems)
+        foreach (var attachmentXml in attachmentItems)
         {
             var attachmentRow = new Dictionary<string, string>(StringComparer.Ordinal)
             {
@@ -1203,7 +1203,7 @@ public sealed partial class ReportImportService : IReportImportService
                 ["ParentName"] = parentName,
                 ["ParentDate"] = parentDate
             };
-            foreach (Match fieldMatch in FieldRegex().Matches(attRaw))
+            foreach (Match fieldMatch in FieldRegex().Matches(attachmentXml))
             {
                 // An attachment field named like one of the Parent* keys overwrites that key.
                 attachmentRow[fieldMatch.Groups[1].Value] =
@@ -1312,9 +1312,9 @@ public sealed partial class ReportImportService : IReportImportService
     {
         var journalLines = new List<Dictionary<string, string>>();
 
-        foreach (var jrl in journalXmls)
+        foreach (var journalXml in journalXmls)
         {
-            journalLines.AddRange(ExtractJournalLinesFromRecord(jrl));
+            journalLines.AddRange(ExtractJournalLinesFromRecord(journalXml));
         }
 
         return journalLines;
@@ -1324,11 +1324,11 @@ public sealed partial class ReportImportService : IReportImportService
         string journalXml)
     {
         var journalLines = new List<Dictionary<string, string>>();
-        var jlContent = ExtractSingleContent(journalXml, "JournalLines");
-        if (jlContent == null)
+        var journalLinesContent = ExtractSingleContent(journalXml, "JournalLines");
+        if (journalLinesContent == null)
             return journalLines;
 
-        var lines = ExtractDirectChildren(jlContent, "JournalLine");
+        var lines = ExtractDirectChildren(journalLinesContent, "JournalLine");
 
         var parentNum = MatchFirst(journalXml, ["JournalNumber"]);
         var parentDate = MatchFirst(journalXml, ["JournalDate"]);
@@ -1434,9 +1434,9 @@ public sealed partial class ReportImportService : IReportImportService
         }
 
         var rootClose = "</" + rootName + ">";
-        var rootOpen = System.Text.RegularExpressions.Regex.Match(
+        var rootOpen = Regex.Match(
             xmlContent,
-            "<" + System.Text.RegularExpressions.Regex.Escape(rootName) + "[\\s>]",
+            "<" + Regex.Escape(rootName) + "[\\s>]",
             RegexOptions.CultureInvariant);
         if (!rootOpen.Success)
             yield break;
@@ -1632,8 +1632,8 @@ public sealed partial class ReportImportService : IReportImportService
 
             headers.Insert(insertAt, "ContactName");
             // Pads every row so all rows have the new column.
-            foreach (var historyRow in table.Rows.OfType<Dictionary<string, string>>())
-                historyRow.TryAdd("ContactName", "");
+            foreach (var row in table.Rows.OfType<Dictionary<string, string>>())
+                row.TryAdd("ContactName", "");
 
             tables[sectionName] = table with { Headers = headers };
         }
