@@ -42,9 +42,9 @@ public sealed partial class BatchXmlImportService
     private readonly ReportImportService _reportImportService;
 
     /// <summary>
-    /// Passes 10 MiB (10,485,760) to ReportImportService.
+    /// Passes the default streaming threshold, 10 MiB (10,485,760), to ReportImportService.
     /// </summary>
-    public BatchXmlImportService() : this(new ReportImportService(10L * 1024 * 1024))
+    public BatchXmlImportService() : this(new ReportImportService(ReportImportService.DefaultStreamingThresholdBytes))
     {
     }
 
@@ -85,7 +85,7 @@ public sealed partial class BatchXmlImportService
 
             // The stream is disposed once parsing ends, whether it succeeds or throws.
             Stream stream = input.OpenRead();
-            Core.ReportData report;
+            ReportData report;
             try
             {
                 report = await _reportImportService.ImportXmlAsync(stream, cancellationToken).ConfigureAwait(false);
@@ -147,7 +147,7 @@ public sealed partial class BatchXmlImportService
                     {
                         // _versions counts only base/new and modified states, never unchanged
                         // ones. For example, base, then unchanged, then modified gives "2".
-                        var versionCount = int.TryParse(stored.GetValueOrDefault("_versions"), out var p) ? p : 1;
+                        var versionCount = int.TryParse(stored.GetValueOrDefault("_versions"), out var storedVersions) ? storedVersions : 1;
                         // Only columns present in this row are overwritten. Absent columns keep
                         // their earlier values.
                         foreach (var header in section.Headers)

@@ -1,4 +1,3 @@
-using System.Collections;
 using GardeVo.NexGen.Core;
 
 namespace GardeVo.NexGen.Import;
@@ -41,9 +40,9 @@ public sealed class XmlSectionImportService
     ];
 
     /// <summary>
-    /// Caps each parsed file at 10 MiB (10 × 1024 × 1024 = 10,485,760 bytes).
+    /// Streams each parsed file of the default threshold, 10 MiB (10,485,760 bytes), or more.
     /// </summary>
-    private readonly ReportImportService _reportImportService = new(10 * 1024 * 1024);
+    private readonly ReportImportService _reportImportService = new(ReportImportService.DefaultStreamingThresholdBytes);
 
     public async Task<SectionImportResult> ImportAsync(
         IEnumerable<SectionImportInput> inputs,
