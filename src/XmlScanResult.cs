@@ -14,8 +14,8 @@ namespace GardeVo.NexGen.Import;
 /// <param name="MissingSections">Known sections expected but not found in the file.</param>
 /// <param name="TotalRecords">Total across all sections.</param>
 /// <param name="HasAttachments">
-///     Whether the file system has an attachments directory; only significant when we have an
-///     import file.
+///     Whether the file holds an <c>Attachment</c> element; false when the scan found no
+///     sections.
 /// </param>
 /// <param name="Partial">
 ///     Scan only processed part of the file.
