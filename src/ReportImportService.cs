@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.Json;
@@ -1295,7 +1296,7 @@ public sealed partial class ReportImportService : IReportImportService
             if (historyRow.TryGetValue("DateUTC", out var dateUtcString)
                 && !historyRow.ContainsKey("DateUTCString")
                 && DateTimeOffset.TryParse(dateUtcString, null,
-                    System.Globalization.DateTimeStyles.AssumeUniversal, out var dateUtcParsed))
+                    DateTimeStyles.AssumeUniversal, out var dateUtcParsed))
             {
                 historyRow["DateUTCString"] =
                     dateUtcParsed.LocalDateTime.ToString("G");
