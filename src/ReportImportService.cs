@@ -1021,14 +1021,14 @@ public sealed partial class ReportImportService : IReportImportService
 
     private static string RemoveHistoryBlocks(string cleanXml)
     {
-        var histOpen = cleanXml.IndexOf("<HistoryAndNotes>", StringComparison.Ordinal);
-        if (histOpen != -1)
+        var historyOpen = cleanXml.IndexOf("<HistoryAndNotes>", StringComparison.Ordinal);
+        if (historyOpen != -1)
         {
-            var histClose = cleanXml.LastIndexOf("</HistoryAndNotes>", StringComparison.Ordinal);
-            if (histClose != -1)
+            var historyClose = cleanXml.LastIndexOf("</HistoryAndNotes>", StringComparison.Ordinal);
+            if (historyClose != -1)
             {
-                cleanXml = cleanXml[..histOpen]
-                           + cleanXml[(histClose + "</HistoryAndNotes>".Length)..];
+                cleanXml = cleanXml[..historyOpen]
+                           + cleanXml[(historyClose + "</HistoryAndNotes>".Length)..];
             }
         }
 
@@ -1123,16 +1123,16 @@ public sealed partial class ReportImportService : IReportImportService
         IDictionary<string, string> fields,
         string cleanXml)
     {
-        var taxContentOpen = cleanXml.IndexOf("<TaxComponents>", StringComparison.Ordinal);
-        if (taxContentOpen == -1)
+        var taxComponentsOpen = cleanXml.IndexOf("<TaxComponents>", StringComparison.Ordinal);
+        if (taxComponentsOpen == -1)
             return cleanXml;
 
-        var taxContentClose = cleanXml.IndexOf("</TaxComponents>", taxContentOpen, StringComparison.Ordinal);
-        if (taxContentClose == -1)
+        var taxComponentsClose = cleanXml.IndexOf("</TaxComponents>", taxComponentsOpen, StringComparison.Ordinal);
+        if (taxComponentsClose == -1)
             return cleanXml;
 
-        var taxInner = cleanXml.Substring(taxContentOpen + "<TaxComponents>".Length,
-            taxContentClose - taxContentOpen - "<TaxComponents>".Length);
+        var taxInner = cleanXml.Substring(taxComponentsOpen + "<TaxComponents>".Length,
+            taxComponentsClose - taxComponentsOpen - "<TaxComponents>".Length);
 
         var taxComponents = ExtractDirectChildren(taxInner, "TaxComponent");
         if (taxComponents.Count > 0)
@@ -1142,8 +1142,8 @@ public sealed partial class ReportImportService : IReportImportService
             fields["TaxComponents"] = JsonSerializer.Serialize(parsedTaxComponents);
         }
 
-        return cleanXml[..taxContentOpen]
-               + cleanXml[(taxContentClose + "</TaxComponents>".Length)..];
+        return cleanXml[..taxComponentsOpen]
+               + cleanXml[(taxComponentsClose + "</TaxComponents>".Length)..];
     }
 
     private static Dictionary<string, string> ParseFlatElement(string xml)
@@ -1331,7 +1331,7 @@ public sealed partial class ReportImportService : IReportImportService
 
         var lines = ExtractDirectChildren(journalLinesContent, "JournalLine");
 
-        var parentNum = MatchFirst(journalXml, ["JournalNumber"]);
+        var parentNumber = MatchFirst(journalXml, ["JournalNumber"]);
         var parentDate = MatchFirst(journalXml, ["JournalDate"]);
 
         foreach (var line in lines)
@@ -1340,8 +1340,8 @@ public sealed partial class ReportImportService : IReportImportService
 
             // Parent values override the line's own values, but only when the parent actually
             // carries them. Date is set as well as JournalDate.
-            if (!string.IsNullOrEmpty(parentNum))
-                row["JournalNumber"] = parentNum;
+            if (!string.IsNullOrEmpty(parentNumber))
+                row["JournalNumber"] = parentNumber;
             if (!string.IsNullOrEmpty(parentDate))
             {
                 row["JournalDate"] = parentDate;
@@ -1468,14 +1468,14 @@ public sealed partial class ReportImportService : IReportImportService
                 continue;
             }
 
-            var firstChild = ChildTagRegex().Match(xmlContent, tagStart);
-            if (!firstChild.Success)
+            var child = ChildTagRegex().Match(xmlContent, tagStart);
+            if (!child.Success)
             {
                 index = tagStart + 1;
                 continue;
             }
 
-            var tag = firstChild.Groups[1].Value;
+            var tag = child.Groups[1].Value;
             // Each name is yielded once, in document order.
             if (seen.Add(tag))
                 yield return tag;
@@ -1570,7 +1570,7 @@ public sealed partial class ReportImportService : IReportImportService
         if (!tables.TryGetValue("Contacts", out var contacts) || contacts.Rows.Count == 0)
             return;
 
-        var contactById = new Dictionary<string, string>(StringComparer.Ordinal);
+        var contactNameById = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var contact in contacts.Rows)
         {
             var contactId = FirstValue(contact, ["ContactID", "XeroId", "Id"]);
@@ -1586,10 +1586,10 @@ public sealed partial class ReportImportService : IReportImportService
             }
 
             if (!string.IsNullOrWhiteSpace(contactId) && !string.IsNullOrWhiteSpace(name))
-                contactById[contactId] = name;
+                contactNameById[contactId] = name;
         }
 
-        if (contactById.Count == 0)
+        if (contactNameById.Count == 0)
             return;
 
         // Iterates over a snapshot, because the loop body replaces entries in tables and doing
@@ -1607,7 +1607,7 @@ public sealed partial class ReportImportService : IReportImportService
                 var contactId = FirstValue(row, ["ContactID", "ContactId"]);
                 if (!string.IsNullOrWhiteSpace(contactId)
                     && string.IsNullOrWhiteSpace(FirstValue(row, ["ContactName"]))
-                    && contactById.TryGetValue(contactId, out var contactName))
+                    && contactNameById.TryGetValue(contactId, out var contactName))
                 {
                     row["ContactName"] = contactName;
                     changed = true;
@@ -1739,9 +1739,9 @@ public sealed partial class ReportImportService : IReportImportService
     /// </summary>
     private static string MatchFirst(string xml, IReadOnlyList<string> tags)
     {
-        foreach (string tag in tags)
+        foreach (var tag in tags)
         {
-            Match match = Regex.Match(
+            var match = Regex.Match(
                 xml,
                 $"<{Regex.Escape(tag)}>([\\s\\S]*?)</{Regex.Escape(tag)}>",
                 RegexOptions.CultureInvariant);
