@@ -84,7 +84,7 @@ public sealed partial class BatchXmlImportService
             }
 
             // The stream is disposed once parsing ends, whether it succeeds or throws.
-            Stream stream = input.OpenRead();
+            var stream = input.OpenRead();
             ReportData report;
             try
             {
