@@ -858,33 +858,15 @@ public sealed partial class ReportImportService : IReportImportService
     }
 
     /// <summary>
-    /// Returns where openTag opens a direct child of the root element, or -1. As in
-    /// FindRootChildren, every other child is skipped to the first closing tag of its name.
+    /// Returns where openTag opens a direct child of the root element, or -1. The children are
+    /// walked as in FindRootChildren.
     /// </summary>
     private static int IndexOfRootChild(string xmlContent, string openTag)
     {
-        var rootOpen = Regex.Match(
-            xmlContent,
-            "<" + Regex.Escape(FindRootTag(xmlContent)) + "[\\s>]",
-            RegexOptions.CultureInvariant);
-        var index = rootOpen.Success ? xmlContent.IndexOf('>', rootOpen.Index) + 1 : 0;
-        while (index > 0)
+        foreach (var (_, start) in EnumerateRootChildren(xmlContent))
         {
-            var tagStart = xmlContent.IndexOf('<', index);
-            if (tagStart == -1)
-                return -1;
-
-            if (string.CompareOrdinal(xmlContent, tagStart, openTag, 0, openTag.Length) == 0)
-                return tagStart;
-
-            var child = ChildTagRegex().Match(xmlContent, tagStart);
-            var closeTag = "</" + child.Groups[1].Value + ">";
-            var childEnd = child.Success && child.Index == tagStart
-                ? xmlContent.IndexOf(closeTag, tagStart, StringComparison.Ordinal)
-                : -1;
-            index = childEnd == -1
-                ? xmlContent.IndexOf('>', tagStart) + 1
-                : childEnd + closeTag.Length;
+            if (string.CompareOrdinal(xmlContent, start, openTag, 0, openTag.Length) == 0)
+                return start;
         }
 
         return -1;
@@ -1419,6 +1401,20 @@ public sealed partial class ReportImportService : IReportImportService
 
     private static IEnumerable<string> FindRootChildren(string xmlContent)
     {
+        var seen = new HashSet<string>(StringComparer.Ordinal);
+        foreach (var (tag, _) in EnumerateRootChildren(xmlContent))
+        {
+            // Each name is yielded once, in document order.
+            if (seen.Add(tag))
+                yield return tag;
+        }
+    }
+
+    /// <summary>
+    /// Yields every direct child of the root element, with where its opening tag starts.
+    /// </summary>
+    private static IEnumerable<(string Tag, int Start)> EnumerateRootChildren(string xmlContent)
+    {
         var firstTag = FirstTagRegex().Match(xmlContent);
         if (!firstTag.Success)
             yield break;
@@ -1450,7 +1446,6 @@ public sealed partial class ReportImportService : IReportImportService
         if (contentStart == 0)
             yield break;
 
-        var seen = new HashSet<string>(StringComparer.Ordinal);
         var index = contentStart;
         while (index < rootEnd)
         {
@@ -1476,9 +1471,7 @@ public sealed partial class ReportImportService : IReportImportService
             }
 
             var tag = child.Groups[1].Value;
-            // Each name is yielded once, in document order.
-            if (seen.Add(tag))
-                yield return tag;
+            yield return (tag, tagStart);
 
             var closeTag = "</" + tag + ">";
             // Skips to the first closing tag of the same name. A child with no closing tag, such
